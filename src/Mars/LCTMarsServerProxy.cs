@@ -248,7 +248,7 @@ namespace SI.MarsProxy.Mars
                     StartMarsProcess(true);
                 }
 
-                main.BeginInvoke(new Action(() =>
+                main.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {      
 
                     Proxy = new LCTServerMessageProxy();
