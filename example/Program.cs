@@ -20,7 +20,8 @@ namespace SI.MarsProxy.Example
             while (proxy.IsOnline == null)
             {
                 DispatcherFrame frame = new DispatcherFrame();
-                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
+                // At the proxy's own priority: Mono's Dispatcher can lose a post made at another priority from another thread.
+                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => frame.Continue = false));
                 Dispatcher.PushFrame(frame);
             }
             Console.WriteLine("Online: " + proxy.IsOnline);

@@ -38,6 +38,7 @@ namespace SI.MarsProxy.Tests
             proxy.Close();
             MarsServerProvider.Unplug("COM1");
             MarsServerProvider.Unplug("COM2");
+            MarsServerProvider.Unplug("COM3");
             MarsServerProvider.AutoConnect = false;
             ConstValue.isLCTStartImage = false;
             NormalSingleton<SelectedEquipmentManager>.Instance.IsSelectAll = false;
@@ -64,7 +65,8 @@ namespace SI.MarsProxy.Tests
             for (DateTime end = DateTime.Now.AddSeconds(10); proxy.Proxy == null && DateTime.Now < end; )
             {
                 DispatcherFrame frame = new DispatcherFrame();
-                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
+                // At the proxy's own priority: Mono's Dispatcher can lose a post made at another priority from another thread.
+                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => frame.Continue = false));
                 Dispatcher.PushFrame(frame);
             }
             Assert.NotNull(proxy.Proxy);
@@ -215,6 +217,18 @@ namespace SI.MarsProxy.Tests
                 Assert.True(proxy.ReadData(out data, 0x100, 2, port));
                 Assert.Equal(new byte[] { 7, 8 }, data);
             }
+
+            // A controller connected while the bytes go out is listed once every listed controller has them.
+            Plug("COM3", 3);
+            bool written = false;
+            var writeAll = new Thread(() => written = proxy.WriteAllEquipmentsData(new byte[1 << 20], 0));
+            writeAll.Start();
+            Assert.True(SpinWait.SpinUntil(() => proxy.IsEquipsForeach, 5000));
+            Assert.True(proxy.ConnectController("COM3"));
+            writeAll.Join();
+            Assert.True(written);
+            Assert.False(proxy.IsEquipsForeach);
+            Assert.Equal(3, proxy.Equipments.Count);
         }
 
         [Fact]
@@ -264,7 +278,8 @@ namespace SI.MarsProxy.Tests
             Assert.True(proxy.ReadFileData(out data, 0x20, 4, "COM1", fileName: file));
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, data);
 
-            // No controller on COM9: the file of the last read stays, and its length does not match.
+            // No controller on COM9: the file of the last read stays, and the read failed or its length does not match.
+            Assert.False(proxy.ReadFileData(out data, 0x20, 4, "COM9", fileName: file));
             Assert.False(proxy.ReadFileData(out data, 0x20, 8, "COM9", fileName: file));
             File.Delete(file);
         }

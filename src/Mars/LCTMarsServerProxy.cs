@@ -316,6 +316,7 @@ namespace SI.MarsProxy.Mars
 
         private void MarsGuard()
         {
+            var proxy = Proxy;
             Task.Run(() =>
             {
 
@@ -333,7 +334,7 @@ namespace SI.MarsProxy.Mars
                 }
 
 
-                while (true)
+                while (Proxy == proxy)
                 {
                     if (StartMarsProcess(false))
                     {
@@ -507,8 +508,10 @@ namespace SI.MarsProxy.Mars
                         res = IsCompleteOK(writeResult.Request);
                         locker.Set();
                     });
-                Proxy.SendRequestWriteData(pWrite);
-                locker.WaitOne();
+                if (Proxy.SendRequestWriteData(pWrite))
+                {
+                    locker.WaitOne();
+                }
                 return res;
             }
         }
@@ -539,8 +542,10 @@ namespace SI.MarsProxy.Mars
                         res = IsCompleteOK(writeResult.Request);
                         locker.Set();
                     });
-                Proxy.SendRequestWriteData(pWrite);
-                locker.WaitOne();
+                if (Proxy.SendRequestWriteData(pWrite))
+                {
+                    locker.WaitOne();
+                }
                 return res;
             }
         }
@@ -551,9 +556,18 @@ namespace SI.MarsProxy.Mars
             var result = Equipments as IEnumerable<Equipment>;
             if (result?.Any() == false) return false;
             var results = new List<bool>();
-            foreach (var eee in Equipments)
+            bool isEquipsForeach = IsEquipsForeach;
+            IsEquipsForeach = true;
+            try
             {
-                results.Add(InnerWriteData(data, address, eee.PortName, 255, 255, 65535, timeout, tag, deviceType));
+                foreach (var eee in Equipments)
+                {
+                    results.Add(InnerWriteData(data, address, eee.PortName, 255, 255, 65535, timeout, tag, deviceType));
+                }
+            }
+            finally
+            {
+                IsEquipsForeach = isEquipsForeach;
             }
             return results.All(r => r);
         }
@@ -609,7 +623,7 @@ namespace SI.MarsProxy.Mars
 
             if (readLength > 65536)
             {
-                timeout = (int)((double)readLength / (131072d) * 1000d);
+                timeout = (int)((double)readLength / (131072d) * 10000d);
             }
 
             res = false;
@@ -718,7 +732,7 @@ namespace SI.MarsProxy.Mars
 
             if (readLength > 65536)
             {
-                timeout = (int)((double)readLength / (131072d) * 1000d);
+                timeout = (int)((double)readLength / (131072d) * 10000d);
                 return ReadFileData(out data, address, readLength, equipment, portNum, cardIndex, timeout, tag, "", senderIndex);
             }
 
@@ -821,7 +835,7 @@ namespace SI.MarsProxy.Mars
         private bool ParseFileData(PackageRequestReadFile pack, int replyDataLength, out string fileName)
         {
             fileName = string.Empty;
-            if (!File.Exists(pack.FileNameWithPath))
+            if (!IsCompleteOK(pack) || !File.Exists(pack.FileNameWithPath))
             {
                 return false;
             }
