@@ -41,7 +41,7 @@ namespace SI.MarsProxy.Mars
         /// </summary>
         public bool? IsOnline { get; private set; }
 
-        private System.Diagnostics.Process _registeredMars = null;
+        private Process _registeredMars = null;
         public bool IsEquipsForeach = false;
 
         /// <summary>
@@ -290,7 +290,7 @@ namespace SI.MarsProxy.Mars
             {
                 
                 Process.Start(filename);
-                System.Threading.Thread.Sleep(1000);
+                Thread.Sleep(1000);
             }
             // check ture state.
             if (_registeredMars == null || target == null || _registeredMars.Id != target.Id)
@@ -311,7 +311,7 @@ namespace SI.MarsProxy.Mars
             IsOnline = Proxy.Register(MarsConstValue.SERVICEGUID, out errMsg);
             Proxy.ConnectController();
             // record running mars service .
-            _registeredMars = System.Diagnostics.Process.GetProcesses().ToList().Find(p => p.ProcessName == MarsConstValue.SERVICENAME);
+            _registeredMars = Process.GetProcesses().ToList().Find(p => p.ProcessName == MarsConstValue.SERVICENAME);
         }
 
         private void MarsGuard()
@@ -340,7 +340,7 @@ namespace SI.MarsProxy.Mars
                     {
                     ConnectMars();
                     }
-                System.Threading.Thread.Sleep(10000);
+                Thread.Sleep(10000);
                 }
             });
         }
@@ -500,8 +500,8 @@ namespace SI.MarsProxy.Mars
                 bool res = false;
                 AutoResetEvent locker = new AutoResetEvent(false);
                 byte senderIndex = 0;
-                byte sendType = (byte)1;
-                PackageRequestWriteData pWrite = new PackageRequestWriteData(equipment.PortName, (byte)0xFE, senderIndex,
+                byte sendType = 1;
+                PackageRequestWriteData pWrite = new PackageRequestWriteData(equipment.PortName, 0xFE, senderIndex,
                     sendType, portNum, cardIndex, (ushort)(address >> 16), (ushort)(address), 0, timeout, tag, false, data,
                     data.Length, null, (object sender, CompletePackageRequestEventArgs writeResult) =>
                     {
@@ -535,7 +535,7 @@ namespace SI.MarsProxy.Mars
             {
                 bool res = false;
                 AutoResetEvent locker = new AutoResetEvent(false);
-                PackageRequestWriteData pWrite = new PackageRequestWriteData(equipment, (byte)0xFE, senderId,
+                PackageRequestWriteData pWrite = new PackageRequestWriteData(equipment, 0xFE, senderId,
                     deviceType, portNum, cardIndex, (ushort)(address >> 16), (ushort)(address), 0, timeout, tag, false, data,
                     data.Length, null, (object sender, CompletePackageRequestEventArgs writeResult) =>
                     {
@@ -574,7 +574,7 @@ namespace SI.MarsProxy.Mars
 
 
         public bool ReadData(out byte[] data, uint address, int readLength, Equipment equipment, byte portNum = 0, ushort cardIndex = 0,
-            int timeout = 1500, string tag = "", byte senderIndex = 0, byte sendType = (byte)1)
+            int timeout = 1500, string tag = "", byte senderIndex = 0, byte sendType = 1)
         {
             bool res = false;
             byte[] tempData = null;
@@ -623,14 +623,14 @@ namespace SI.MarsProxy.Mars
 
             if (readLength > 65536)
             {
-                timeout = (int)((double)readLength / (131072d) * 10000d);
+                timeout = (int)(readLength / 131072d * 10000d);
             }
 
             res = false;
             tempData = null;
             locker = new AutoResetEvent(false);
 
-            var pRead = new PackageRequestReadData(equipment.PortName, (byte)0xFE, senderIndex, sendType, portNum,
+            var pRead = new PackageRequestReadData(equipment.PortName, 0xFE, senderIndex, sendType, portNum,
                 cardIndex, (ushort)(address >> 16), (ushort)(address), 0, timeout, tag, readLength, null,
                 (object sender, CompletePackageRequestEventArgs readResult) =>
                 {
@@ -732,7 +732,7 @@ namespace SI.MarsProxy.Mars
 
             if (readLength > 65536)
             {
-                timeout = (int)((double)readLength / (131072d) * 10000d);
+                timeout = (int)(readLength / 131072d * 10000d);
                 return ReadFileData(out data, address, readLength, equipment, portNum, cardIndex, timeout, tag, "", senderIndex);
             }
 
@@ -740,7 +740,7 @@ namespace SI.MarsProxy.Mars
             byte[] tempData = null;
             AutoResetEvent locker = new AutoResetEvent(false);
 
-            var pRead = new PackageRequestReadData(equipment, (byte)0xFE, senderIndex, (byte)1, portNum,
+            var pRead = new PackageRequestReadData(equipment, 0xFE, senderIndex, 1, portNum,
                 cardIndex, (ushort)(address >> 16), (ushort)(address), 0, timeout, tag, readLength, null,
                 (object sender, CompletePackageRequestEventArgs readResult) =>
                 {
@@ -787,7 +787,7 @@ namespace SI.MarsProxy.Mars
         {
             if (readLength > 65536)
             {
-                timeout = (int)((double)readLength / (131072d) * 10000d);
+                timeout = (int)(readLength / 131072d * 10000d);
             }
             LogHelper.WriteLog(new MsgInfo()
             {
@@ -798,7 +798,7 @@ namespace SI.MarsProxy.Mars
             byte[] tempData = null;
             AutoResetEvent locker = new AutoResetEvent(false);
 
-            PackageRequestReadFile pRead = new PackageRequestReadFile(equipment, (byte)0xFE, senderIndex, (byte)1, portNum,
+            PackageRequestReadFile pRead = new PackageRequestReadFile(equipment, 0xFE, senderIndex, 1, portNum,
                 cardIndex, (ushort)(address >> 16), (ushort)(address), 0, timeout, tag, readLength,
                 fileName == "" ? ApplicationConstants.TEMP_BIN_FILE : fileName, null,
                 (object sender, CompletePackageRequestEventArgs readResult) =>
