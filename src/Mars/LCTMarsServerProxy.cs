@@ -553,16 +553,15 @@ namespace SI.MarsProxy.Mars
         public bool WriteAllEquipmentsData(byte[] data, uint address, byte senderId = 0, byte portNum = 0, ushort cardIndex = 0,
             int timeout = 10000, string tag = "", byte deviceType = 1)
         {
-            var result = Equipments as IEnumerable<Equipment>;
-            if (result?.Any() == false) return false;
+            if (Equipments?.Any() == false) return false;
             var results = new List<bool>();
             bool isEquipsForeach = IsEquipsForeach;
             IsEquipsForeach = true;
             try
             {
-                foreach (var eee in Equipments)
+                foreach (var equipment in Equipments)
                 {
-                    results.Add(InnerWriteData(data, address, eee.PortName, 255, 255, 65535, timeout, tag, deviceType));
+                    results.Add(InnerWriteData(data, address, equipment.PortName, 255, 255, 65535, timeout, tag, deviceType));
                 }
             }
             finally
@@ -578,7 +577,6 @@ namespace SI.MarsProxy.Mars
         {
             bool res = false;
             byte[] tempData = null;
-            AutoResetEvent locker;
             data = null;
 
             if (Proxy == null)
@@ -626,9 +624,7 @@ namespace SI.MarsProxy.Mars
                 timeout = (int)(readLength / 131072d * 10000d);
             }
 
-            res = false;
-            tempData = null;
-            locker = new AutoResetEvent(false);
+            AutoResetEvent locker = new AutoResetEvent(false);
 
             var pRead = new PackageRequestReadData(equipment.PortName, 0xFE, senderIndex, sendType, portNum,
                 cardIndex, (ushort)(address >> 16), (ushort)(address), 0, timeout, tag, readLength, null,
@@ -639,8 +635,6 @@ namespace SI.MarsProxy.Mars
                     tempData = request.Data;
                     locker.Set();
                 });
-
-            data = tempData;
 
             if (Proxy.SendRequestReadData(pRead))
             {
@@ -706,7 +700,7 @@ namespace SI.MarsProxy.Mars
                 return false;
             }
 
-            if (equipment == null || string.IsNullOrEmpty(equipment))
+            if (string.IsNullOrEmpty(equipment))
             {
                 LogHelper.WriteLog("LCTMarsServerProxy.ReadData",
                     $"设备对象为空或端口名为空，地址=0x{address:X}, 长度={readLength}, 标识={tag}",
@@ -749,8 +743,6 @@ namespace SI.MarsProxy.Mars
                     tempData = request.Data;
                     locker.Set();
                 });
-
-            data = tempData;
 
             if (Proxy.SendRequestReadData(pRead))
             {
