@@ -121,7 +121,7 @@ namespace SI.MarsProxy.Mars
                 while (this.IsEquipsForeach)
                 {
                     ThreadNewUtils.Delay(1000, 10);
-                };
+                }
                 Equipments.Add(equipment);
                 return true;
             }
@@ -143,7 +143,7 @@ namespace SI.MarsProxy.Mars
             while (this.IsEquipsForeach)
             {
                 ThreadNewUtils.Delay(1000, 10);
-            };
+            }
             Equipments.Clear();
             return true;
         }
@@ -193,7 +193,7 @@ namespace SI.MarsProxy.Mars
             while (this.IsEquipsForeach)
             {
                 ThreadNewUtils.Delay(1000, 10);
-            };
+            }
             return Equipments.Remove(equipment);
         }
 
@@ -320,7 +320,7 @@ namespace SI.MarsProxy.Mars
             Task.Run(() =>
             {
 
-               if (!IsOnline.Value)
+                if (!IsOnline.Value)
                 {
                     StartMarsProcess(true);
                 }
@@ -338,9 +338,9 @@ namespace SI.MarsProxy.Mars
                 {
                     if (StartMarsProcess(false))
                     {
-                    ConnectMars();
+                        ConnectMars();
                     }
-                Thread.Sleep(10000);
+                    Thread.Sleep(10000);
                 }
             });
         }
@@ -355,11 +355,11 @@ namespace SI.MarsProxy.Mars
             LCTServerMessageProxy proxy = sender as LCTServerMessageProxy;
             if (proxy != null)
             {
-                while (this.IsEquipsForeach)
+                if (this.IsEquipsForeach)
                 {
                     ThreadNewUtils.Delay(100, 10);
                     return;
-                };
+                }
                 Equipments.Clear();
                 foreach (KeyValuePair<string, EquipmentInfo> kw in proxy.EquipmentTable)
                 {
@@ -381,11 +381,11 @@ namespace SI.MarsProxy.Mars
 
         private void Proxy_CompleteConnectAllController(object sender, EventArgs e)
         {
-            while (this.IsEquipsForeach)
+            if (this.IsEquipsForeach)
             {
                 ThreadNewUtils.Delay(100, 10);
                 return;
-            };
+            }
             SetDevice();
             OnComplateConnectAllControllerEvent?.Invoke(Equipments);
             Complated = true;
@@ -445,8 +445,8 @@ namespace SI.MarsProxy.Mars
                         while (this.IsEquipsForeach)
                         {
                             ThreadNewUtils.Delay(1000, 10);
-                        };
-                          Equipments.Add(equ);
+                        }
+                        Equipments.Add(equ);
                     }
                 }
                 if (equ != null)
@@ -795,7 +795,7 @@ namespace SI.MarsProxy.Mars
                 fileName == "" ? ApplicationConstants.TEMP_BIN_FILE : fileName, null,
                 (object sender, CompletePackageRequestEventArgs readResult) =>
                 {
-                ParseFileData(readResult.Request as PackageRequestReadFile, readLength, out fileName);
+                    ParseFileData(readResult.Request as PackageRequestReadFile, readLength, out fileName);
                     if (File.Exists(fileName))
                     {
                         try
